@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using System.Text;
-using braronix;
+using uclbrt;
 
 namespace start
 {
@@ -133,7 +133,7 @@ namespace start
                 }
 
 
-                string fileName = "Update\\"+qj["new"]["token"].ToString()+".exe";
+                string fileName = System.IO.Path.Combine("Update", qj["new"]["token"].ToString()+".exe");
                 if (System.IO.File.Exists(fileName))
                 {
                     if (qj["new"]["token"].ToString().ToLower() == GetFileMD5(fileName))
@@ -190,7 +190,7 @@ namespace start
                 if (!System.IO.Directory.Exists("Update")) System.IO.Directory.CreateDirectory("Update");
                 System.IO.Stream responseStream = ((HttpWebResponse)(WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString())).GetResponse()).GetResponseStream();
                 //创建本地文件读取流，写入文件的路径以及文件名
-                System.IO.Stream stream = new System.IO.FileStream("Update\\" + di.token + ".exe", System.IO.FileMode.Create);
+                System.IO.Stream stream = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
                 byte[] bArr = new byte[1024];
                 int size = responseStream.Read(bArr, 0, (int)bArr.Length);
                 while (size > 0)

@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using braronix;
+using uclbrt;
 
 namespace start
 {
