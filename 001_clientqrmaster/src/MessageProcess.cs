@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SQLite;
 using System.Drawing;
 using System.Drawing.Printing;
@@ -158,6 +159,120 @@ namespace client_qrmaster
             // are left alone.
             SQLiteCommand cmd = new SQLiteCommand(string.Format("update msg set status={0} where status=0", 3), _conn);
             cmd.ExecuteNonQuery();
+        }
+
+        // 处理服务器指令
+        public bool Process(JObject msg)
+        {
+            JObject args = (JObject)msg["args"];
+            switch (msg["cmd"].ToString())
+            {
+                case "print_qrmaster_room":
+                case "print_qrmaster_master":
+                    Save(msg);
+                    // 不预览时立即打印
+                    if (args.Property("preview") != null && !(bool)args["preview"])
+                    {
+                        return Print(_conn.LastInsertRowId);
+                    }
+                    return true;
+                case "issue_rfcard_t57m1":
+                    return issue_rfcard_t57m1(card => _t57m1.get_WriteCard57M1(card), args);
+                case "issue_rfcard_qrm1":
+                    return issue_rfcard_qrm1(card => _qrm1.get_WriteCardQRM1(card), args);
+                case "read_rfcard_t57m1":
+                    return read_rfcard_t57m1(args);
+                case "clear_rfcard_t57m1":
+                    return clear_rfcard_t57m1(args);
+                case "read_rfcard_qrm1":
+                    return read_rfcard_qrm1(args);
+                case "clear_rfcard_qrm1":
+                    return clear_rfcard_qrm1(args);
+                case "issue_bluetooth_card":
+                    return issue_bluetooth_card(args);
+                case "read_btcard":
+                    return read_btcard(args);
+                case "read_rfrecord":
+                    return read_rfrecord(args);
+                case "clear_btcard":
+                    return clear_btcard(args);
+                case "bind_sender":
+                    return device_init("sender", args);
+                case "bind_encipher":
+                    return device_init("encipher", args);
+                case "encipher_encrypt":
+                    return encipher_encrypt(args);
+                case "v9card_encrypt":
+                    return v9card_encrypt(args);
+                case "v9card_decrypt":
+                    return v9card_decrypt(args);
+                case "read_idcard":
+                    return read_idcard(args);
+                case "get_rf_sender_info":
+                    return get_rf_sender_info(args);
+                case "virtual_card":
+                    if (args["issuer"].ToString() == "t57m1")
+                    {
+                        virtual_card_t57m1 = args["cardData"].ToString();
+                    }
+                    else if (args["issuer"].ToString() == "qrm1")
+                    {
+                        virtual_card_qrm1 = args["cardData"].ToString();
+                    }
+                    return true;
+                default:
+                    Common.Debug("unknown cmd: " + msg["cmd"]);
+                    return false;
+            }
+        }
+
+        // 当前用户的待打印队列（id, args, addtime），先到先列
+        public DataTable GetQueue()
+        {
+            SQLiteCommand cmd = new SQLiteCommand("select id, args, addtime from msg where status=0 and user_identity=@user_identity order by id", _conn);
+            cmd.Parameters.AddWithValue("@user_identity", _user_identity ?? "");
+            DataTable table = new DataTable();
+            new SQLiteDataAdapter(cmd).Fill(table);
+            return table;
+        }
+
+        // 打印队列中的一条：已打印状态为1，未打印为2
+        public bool Print(long id)
+        {
+            SQLiteCommand cmd = new SQLiteCommand("select cmd, args from msg where id=@id and status=0", _conn);
+            cmd.Parameters.AddWithValue("@id", id);
+            string print_name;
+            string args;
+            using (SQLiteDataReader reader = cmd.ExecuteReader())
+            {
+                if (!reader.Read())
+                {
+                    return false;
+                }
+                print_name = reader.GetString(0);
+                args = reader.GetString(1);
+            }
+
+            bool printed = false;
+            try
+            {
+                PrintTypesetting_Handler t = print_qrmaster_room;
+                if (print_name == "print_qrmaster_master")
+                {
+                    t = print_qrmaster_master;
+                }
+                printed = print_x58(t, JObject.Parse(args), print_name);
+            }
+            catch (Exception ex)
+            {
+                Common.LogWrite(ex.ToString(), true);
+            }
+
+            cmd = new SQLiteCommand("update msg set status=@status where id=@id", _conn);
+            cmd.Parameters.AddWithValue("@status", printed ? 1 : 2);
+            cmd.Parameters.AddWithValue("@id", id);
+            cmd.ExecuteNonQuery();
+            return printed;
         }
 
         #region 打印

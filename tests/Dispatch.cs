@@ -1,0 +1,81 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Resources;
+using System.Text;
+using System.Threading;
+using client_qrmaster;
+using Newtonsoft.Json.Linq;
+using uclbrt;
+
+namespace tests
+{
+    // The dispatch server's end: a TcpListener on the configured port that the client's
+    // SocketHelp connects to, as the program starts it.
+    static class Dispatch
+    {
+        private static readonly StreamWriter _writer;
+        private static readonly BlockingCollection<string> _reports = new BlockingCollection<string>();
+
+        static Dispatch()
+        {
+            Workdir.Enter();
+            Config conf = new Config();
+            conf.Init();
+            conf.SocketPort = Workdir.FreePort();
+            Common.SaveConfig(conf);
+            Lang.SetResource(new ResourceManager("client_qrmaster.Lang", typeof(MessageProcess).Assembly));
+            Lang.SetLang(conf.Language);
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, conf.SocketPort);
+            listener.Start();
+            SocketHelp.Instance.Start();
+            TcpClient client = listener.AcceptTcpClient();
+            listener.Stop();
+            _writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+            StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+            new Thread(() =>
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    _reports.Add(line);
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static void Send(string line)
+        {
+            _writer.WriteLine(line);
+        }
+
+        // The next report line, null when none comes within the time.
+        public static JObject Report(int milliseconds = 20000)
+        {
+            string line;
+            return _reports.TryTake(out line, milliseconds) ? JObject.Parse(line) : null;
+        }
+
+        // Sends a command line, after dropping reports left over, and waits for its report.
+        public static JObject Command(string line)
+        {
+            string old;
+            while (_reports.TryTake(out old))
+            {
+            }
+            Send(line);
+            return Report();
+        }
+
+        // Runs a command through Process as SocketHelp does, returning Process's result.
+        public static bool Process(string line)
+        {
+            string old;
+            while (_reports.TryTake(out old))
+            {
+            }
+            return MessageProcess.Instance.Process(JObject.Parse(line));
+        }
+    }
+}
