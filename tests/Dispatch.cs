@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Resources;
 using System.Text;
 using System.Threading;
 using client_qrmaster;
@@ -25,8 +24,6 @@ namespace tests
             conf.Init();
             conf.SocketPort = Workdir.FreePort();
             Common.SaveConfig(conf);
-            Lang.SetResource(new ResourceManager("client_qrmaster.Lang", typeof(MessageProcess).Assembly));
-            Lang.SetLang(conf.Language);
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, conf.SocketPort);
             listener.Start();

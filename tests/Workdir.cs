@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Resources;
 using System.Threading;
+using uclbrt;
 using Xunit;
 
 // The programs keep singletons and files in their working folder, so tests run one at a time.
@@ -10,7 +12,8 @@ using Xunit;
 
 namespace tests
 {
-    // Every test runs in one fresh working folder, as the programs run in bin/.
+    // Every test runs in one fresh working folder, as the programs run in bin/, with the
+    // client's language resources set as its Main sets them.
     static class Workdir
     {
         static Workdir()
@@ -18,6 +21,8 @@ namespace tests
             string dir = Path.Combine(Path.GetTempPath(), "qrmaster-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
+            Lang.SetResource(new ResourceManager("client_qrmaster.Lang", typeof(client_qrmaster.MessageProcess).Assembly));
+            Lang.SetLang("zh-CN");
         }
 
         public static void Enter()
