@@ -1706,30 +1706,30 @@ namespace client_qrmaster
             int brand_id = data["brandId"].ToObject<int>();
             if (!IssuerV9Lib.isBrandSupport(brand_id))
             {
-                reportResult(data, "report_v9card_encrypt", 1, "v9enc_brand_not_support");
+                reportResult(data, "report_v9card_decrypt", 1, "v9enc_brand_not_support");
                 return false;
             }
             int err = IssuerV9Lib.InitializeUSB(1);
             if (err != 0)
             {
-                reportResult(data, "report_v9card_encrypt", 2, "v9enc_issuer_connect_failed");
+                reportResult(data, "report_v9card_decrypt", 2, "v9enc_issuer_connect_failed");
                 return false;
             }
             // 获取发卡器handle
             IssuerV9Generic v9_issuer = get_v9issuer_handle();
             if (v9_issuer == null)
             {
-                reportResult(data, "report_v9card_encrypt", 3, "v9enc_issuer_not_support");
+                reportResult(data, "report_v9card_decrypt", 3, "v9enc_issuer_not_support");
                 return false;
             }
             if (!v9_issuer.readCard())
             {
-                reportResult(data, "report_v9card_encrypt", 4, "v9enc_readcard_error");
+                reportResult(data, "report_v9card_decrypt", 4, "v9enc_readcard_error");
                 return false;
             }
             if (v9_issuer.IsNoCard())
             {
-                reportResult(data, "report_v9card_encrypt", 5, "v9enc_no_card_found");
+                reportResult(data, "report_v9card_decrypt", 5, "v9enc_no_card_found");
                 return false;
             }
             // A card that is already unencrypted is refused with code 6.
