@@ -17,6 +17,9 @@ namespace tests
         private static readonly StreamWriter _writer;
         private static readonly BlockingCollection<string> _reports = new BlockingCollection<string>();
 
+        // The keys of the OnInfo messages raised since the last command.
+        public static ConcurrentQueue<string> Infos { get; private set; } = new ConcurrentQueue<string>();
+
         static Dispatch()
         {
             Workdir.Enter();
@@ -27,6 +30,7 @@ namespace tests
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, conf.SocketPort);
             listener.Start();
+            MessageProcess.Instance.OnInfo += (key, msg) => Infos.Enqueue(key);
             SocketHelp.Instance.Start();
             TcpClient client = listener.AcceptTcpClient();
             listener.Stop();
@@ -54,24 +58,32 @@ namespace tests
             return _reports.TryTake(out line, milliseconds) ? JObject.Parse(line) : null;
         }
 
-        // Sends a command line, after dropping reports left over, and waits for its report.
-        public static JObject Command(string line)
+        private static void Reset()
         {
             string old;
             while (_reports.TryTake(out old))
             {
             }
+            Infos = new ConcurrentQueue<string>();
+        }
+
+        // Sends a command line, after dropping reports and messages left over, and waits for its report.
+        public static JObject Command(string line)
+        {
+            Reset();
             Send(line);
             return Report();
+        }
+
+        public static JObject Command(string cmd, string args)
+        {
+            return Command("{\"cmd\":\"" + cmd + "\",\"args\":" + args + "}");
         }
 
         // Runs a command through Process as SocketHelp does, returning Process's result.
         public static bool Process(string line)
         {
-            string old;
-            while (_reports.TryTake(out old))
-            {
-            }
+            Reset();
             return MessageProcess.Instance.Process(JObject.Parse(line));
         }
     }

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using client_qrmaster;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -9,8 +7,6 @@ namespace tests
     // The USB issuers 57M1 and QRM1; the card on each reader is its card file (stubs/).
     public class UsbIssuerTests
     {
-        private readonly List<string> _infos = new List<string>();
-
         public UsbIssuerTests()
         {
             Dispatch.Process("{\"cmd\":\"virtual_card\",\"args\":{\"issuer\":\"t57m1\",\"cardData\":\"\"}}");
@@ -21,21 +17,6 @@ namespace tests
             return issuer == "t57m1" ? "IEV957M1.card" : "IEQRM1.card";
         }
 
-        // Runs a command line as the server sends it, noting the OnInfo keys raised meanwhile.
-        private JObject Command(string cmd, string args)
-        {
-            ShowInfo_Handler info = (key, msg) => _infos.Add(key);
-            MessageProcess.Instance.OnInfo += info;
-            try
-            {
-                return Dispatch.Command("{\"cmd\":\"" + cmd + "\",\"args\":" + args + "}");
-            }
-            finally
-            {
-                MessageProcess.Instance.OnInfo -= info;
-            }
-        }
-
         [Theory]
         [InlineData("t57m1")]
         [InlineData("qrm1")]
@@ -43,20 +24,20 @@ namespace tests
         {
             File.WriteAllText(CardFile(issuer), "|OLD|");
 
-            JObject issued = Command("issue_rfcard_" + issuer, "{\"serialNum\":\"s1\",\"communityId\":\"c1\",\"cardData\":\"|NEW|\"}");
+            JObject issued = Dispatch.Command("issue_rfcard_" + issuer, "{\"serialNum\":\"s1\",\"communityId\":\"c1\",\"cardData\":\"|NEW|\"}");
             Assert.Equal("report_issue_rf", (string)issued["type"]);
             Assert.Equal("|OLD|", (string)issued["oldCardData"]);
             Assert.Equal("|NEW|", (string)issued["cardData"]);
             Assert.False((bool)issued["error"]);
             Assert.Equal("|NEW|", File.ReadAllText(CardFile(issuer)));
-            Assert.Equal(new[] { "issue_write_success" }, _infos);
+            Assert.Equal(new[] { "issue_write_success" }, Dispatch.Infos);
 
-            JObject read = Command("read_rfcard_" + issuer, "{\"webId\":\"w1\"}");
+            JObject read = Dispatch.Command("read_rfcard_" + issuer, "{\"webId\":\"w1\"}");
             Assert.Equal("report_read_card", (string)read["type"]);
             Assert.Equal("|NEW|", (string)read["cardData"]);
             Assert.False((bool)read["error"]);
 
-            JObject cleared = Command("clear_rfcard_" + issuer, "{}");
+            JObject cleared = Dispatch.Command("clear_rfcard_" + issuer, "{}");
             Assert.Equal("report_clear_card", (string)cleared["type"]);
             Assert.False((bool)cleared["error"]);
             Assert.Equal("|T15|", File.ReadAllText(CardFile(issuer)));
@@ -76,17 +57,16 @@ namespace tests
             string card = CardFile(cmd.Substring(cmd.LastIndexOf('_') + 1));
             string args = "{\"webId\":\"w1\",\"cardData\":\"|NEW|\"";
             File.Delete(card);
-            JObject report = Command(cmd, args + "}");
+            JObject report = Dispatch.Command(cmd, args + "}");
             Assert.True((bool)report["error"]);
-            Assert.Equal(new[] { "issue_error_not_connect" }, _infos);
+            Assert.Equal(new[] { "issue_error_not_connect" }, Dispatch.Infos);
 
-            _infos.Clear();
-            File.WriteAllText(card, "");
-            report = Command(cmd, args + ",\"apiFlag\":\"a1\"}");
+                        File.WriteAllText(card, "");
+            report = Dispatch.Command(cmd, args + ",\"apiFlag\":\"a1\"}");
             Assert.True((bool)report["error"]);
             Assert.Equal(10001, (int)report["errorNo"]);
             Assert.Equal("a1", (string)report["apiFlag"]);
-            Assert.Empty(_infos);
+            Assert.Empty(Dispatch.Infos);
         }
 
         [Fact]
@@ -94,17 +74,17 @@ namespace tests
         {
             Dispatch.Process("{\"cmd\":\"virtual_card\",\"args\":{\"issuer\":\"t57m1\",\"cardData\":\"|V1|\"}}");
             File.Delete("IEV957M1.card");
-            Assert.Equal(10000, (int)Command("issue_rfcard_t57m1", "{\"cardData\":\"|NEW|\"}")["errorNo"]);
-            Assert.Equal("|V1|", (string)Command("read_rfcard_t57m1", "{\"webId\":\"w1\"}")["cardData"]);
+            Assert.Equal(10000, (int)Dispatch.Command("issue_rfcard_t57m1", "{\"cardData\":\"|NEW|\"}")["errorNo"]);
+            Assert.Equal("|V1|", (string)Dispatch.Command("read_rfcard_t57m1", "{\"webId\":\"w1\"}")["cardData"]);
 
             File.WriteAllText("IEV957M1.card", "|OLD|");
-            JObject issued = Command("issue_rfcard_t57m1", "{\"cardData\":\"|NEW|\"}");
+            JObject issued = Dispatch.Command("issue_rfcard_t57m1", "{\"cardData\":\"|NEW|\"}");
             Assert.Equal("", (string)issued["oldCardData"]);
             Assert.Equal("|V1|", (string)issued["cardData"]);
             Assert.Equal("|V1|", File.ReadAllText("IEV957M1.card"));
 
             File.WriteAllText("IEV957M1.card", "|OTHER|");
-            Assert.Equal("|OTHER|", (string)Command("read_rfcard_t57m1", "{\"webId\":\"w1\"}")["cardData"]);
+            Assert.Equal("|OTHER|", (string)Dispatch.Command("read_rfcard_t57m1", "{\"webId\":\"w1\"}")["cardData"]);
         }
     }
 }

@@ -7,26 +7,21 @@ namespace tests
     // The V9 issuer through proRFL.dll; its stand-in keeps its state in proRFL.txt (stubs/).
     public class V9IssuerTests
     {
-        private static JObject Command(string cmd, string args)
-        {
-            return Dispatch.Command("{\"cmd\":\"" + cmd + "\",\"args\":" + args + "}");
-        }
-
         [Fact]
         public void EncryptAndDecryptAnM1Card()
         {
             File.WriteAllText("proRFL.txt", "M1 1A\n00 05 C123\n");
 
-            JObject report = Command("v9card_encrypt", "{\"brandId\":26}");
+            JObject report = Dispatch.Command("v9card_encrypt", "{\"brandId\":26}");
             Assert.Equal("report_v9card_encrypt", (string)report["type"]);
             Assert.Equal(0, (int)report["errorNo"]);
             Assert.Contains("1A 05 C123", File.ReadAllText("proRFL.txt"));
-            Assert.Equal(6, (int)Command("v9card_encrypt", "{\"brandId\":26}")["errorNo"]);
+            Assert.Equal(6, (int)Dispatch.Command("v9card_encrypt", "{\"brandId\":26}")["errorNo"]);
 
-            report = Command("v9card_decrypt", "{\"brandId\":27}");
+            report = Dispatch.Command("v9card_decrypt", "{\"brandId\":27}");
             Assert.Equal("report_v9card_decrypt", (string)report["type"]);
             Assert.Equal(7, (int)report["errorNo"]);
-            report = Command("v9card_decrypt", "{\"brandId\":26}");
+            report = Dispatch.Command("v9card_decrypt", "{\"brandId\":26}");
             Assert.Equal(0, (int)report["errorNo"]);
             Assert.False((bool)report["error"]);
             Assert.Contains("00 05 C123", File.ReadAllText("proRFL.txt"));
@@ -36,7 +31,7 @@ namespace tests
         public void T57IssuerEncryptsThroughItsOwnCall()
         {
             File.WriteAllText("proRFL.txt", "T57 1A\n00 05 C123\n");
-            Assert.Equal(0, (int)Command("v9card_encrypt", "{\"brandId\":26}")["errorNo"]);
+            Assert.Equal(0, (int)Dispatch.Command("v9card_encrypt", "{\"brandId\":26}")["errorNo"]);
             Assert.Contains("1A 05 C123", File.ReadAllText("proRFL.txt"));
         }
 
@@ -52,7 +47,7 @@ namespace tests
             {
                 File.WriteAllText("proRFL.txt", state);
             }
-            JObject report = Command("v9card_decrypt", "{\"brandId\":" + brand + "}");
+            JObject report = Dispatch.Command("v9card_decrypt", "{\"brandId\":" + brand + "}");
             Assert.Equal("report_v9card_decrypt", (string)report["type"]);
             Assert.True((bool)report["error"]);
             Assert.Equal(code, (int)report["errorNo"]);
@@ -70,7 +65,7 @@ namespace tests
         public void SenderInfoReadsBrandAgencyAndHotelSign()
         {
             File.WriteAllText("proRFL.txt", "M1 1A\n00 05 C123\n");
-            JObject report = Command("get_rf_sender_info", "{\"webId\":\"w1\",\"communityId\":\"c1\"}");
+            JObject report = Dispatch.Command("get_rf_sender_info", "{\"webId\":\"w1\",\"communityId\":\"c1\"}");
             Assert.Equal("report_rf_sender_info", (string)report["type"]);
             Assert.Equal(26, (int)report["brandNo"]);
             Assert.Equal(5, (int)report["agencyNo"]);
@@ -78,7 +73,7 @@ namespace tests
             Assert.False((bool)report["error"]);
 
             File.WriteAllText("proRFL.txt", "M1 1A\n");
-            report = Command("get_rf_sender_info", "{\"webId\":\"w1\",\"communityId\":\"c1\"}");
+            report = Dispatch.Command("get_rf_sender_info", "{\"webId\":\"w1\",\"communityId\":\"c1\"}");
             Assert.True((bool)report["error"]);
             Assert.Equal(-1, (int)report["brandNo"]);
             Assert.Equal(-1, (int)report["hotelSign"]);
