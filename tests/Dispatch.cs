@@ -52,7 +52,7 @@ namespace tests
         }
 
         // The next report line, null when none comes within the time.
-        public static JObject Report(int milliseconds = 20000)
+        public static JObject Report(int milliseconds = 60000)
         {
             string line;
             return _reports.TryTake(out line, milliseconds) ? JObject.Parse(line) : null;

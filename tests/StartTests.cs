@@ -41,7 +41,7 @@ namespace tests
             return (bool)update.Invoke(null, new object[] { source, "no_such_client", "1.0.4.6" });
         }
 
-        // Serves the version reply and, a second later (the progress window is up by then), the file.
+        // Serves the version reply and, two seconds later (the progress window is up by then), the file.
         private static bool UpdateFrom(string version, string token)
         {
             int port = Workdir.FreePort();
@@ -53,7 +53,7 @@ namespace tests
                 {
                     return Encoding.UTF8.GetBytes(reply);
                 }
-                Thread.Sleep(1000);
+                Thread.Sleep(2000);
                 return MarkerExe;
             }))
             {
