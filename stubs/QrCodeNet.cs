@@ -10,9 +10,6 @@ namespace Gma.QrCodeNet.Encoding
     public enum ErrorCorrectionLevel
     {
         L,
-        M,
-        Q,
-        H,
     }
 
     // The code's modules, without the quiet zone.
@@ -66,8 +63,6 @@ namespace Gma.QrCodeNet.Encoding.Windows.Render
     public enum QuietZoneModules
     {
         Zero = 0,
-        Two = 2,
-        Four = 4,
     }
 
     public class DrawingSize

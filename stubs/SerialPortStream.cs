@@ -35,31 +35,26 @@ namespace RJCP.IO.Ports
 
         public int BaudRate
         {
-            get { return _port.BaudRate; }
             set { _port.BaudRate = value; }
         }
 
         public int DataBits
         {
-            get { return _port.DataBits; }
             set { _port.DataBits = value; }
         }
 
         public StopBits StopBits
         {
-            get { return (StopBits)_port.StopBits; }
             set { _port.StopBits = (System.IO.Ports.StopBits)value; }
         }
 
         public Parity Parity
         {
-            get { return (Parity)_port.Parity; }
             set { _port.Parity = (System.IO.Ports.Parity)value; }
         }
 
         public int WriteTimeout
         {
-            get { return _port.WriteTimeout; }
             set { _port.WriteTimeout = value; }
         }
 
