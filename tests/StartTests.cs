@@ -38,10 +38,19 @@ namespace tests
         private static bool Update(string source)
         {
             MethodInfo update = typeof(start.UpdateForm).Assembly.GetType("start.Program").GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Static);
-            return (bool)update.Invoke(null, new object[] { source, "no_such_client", "1.0.4.6" });
+            bool result = true;
+            Thread launcher = new Thread(() => result = (bool)update.Invoke(null, new object[] { source, "no_such_client", "1.0.4.6" })) { IsBackground = true };
+            launcher.Start();
+            bool closed = launcher.Join(60000);
+            if (!closed)
+            {
+                System.Windows.Forms.Application.Exit();
+            }
+            Assert.True(closed, "the progress window never closed");
+            return result;
         }
 
-        // Serves the version reply and, two seconds later (the progress window is up by then), the file.
+        // Serves the version reply and the file.
         private static bool UpdateFrom(string version, string token)
         {
             int port = Workdir.FreePort();
@@ -53,7 +62,6 @@ namespace tests
                 {
                     return Encoding.UTF8.GetBytes(reply);
                 }
-                Thread.Sleep(2000);
                 return MarkerExe;
             }))
             {

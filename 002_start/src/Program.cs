@@ -155,9 +155,9 @@ namespace start
                 di.url = qj["new"]["url"].ToString();
                 System.Threading.Thread t = new System.Threading.Thread(Download);
                 t.IsBackground = true;
-                t.Start(di);
 
                 uf = new UpdateForm();
+                uf.Shown += (sender, e) => t.Start(di);
                 uf.ShowDialog();
 
                 if (System.IO.File.Exists(fileName))
