@@ -36,15 +36,10 @@ namespace client_qrmaster
             new Thread(Run) { IsBackground = true }.Start();
         }
 
-        // 连接、读取指令；断开或失败后5秒重连
+        // 连接、读取指令；断开或失败后5秒重连。配置在程序启动时已建好
         private void Run()
         {
             Config conf = Common.LoadConfig();
-            if (conf == null)
-            {
-                conf = new Config();
-                conf.Init();
-            }
             while (true)
             {
                 try
