@@ -70,14 +70,15 @@ namespace start
                 {
                     System.Diagnostics.Process.Start("client_qrmaster.exe");
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Common.LogWrite("client_qrmaster start failed: " + ex.Message, true);
                 }
                 return;
             }
             else if (System.IO.File.Exists("client_tordenex.exe"))
             {
-                if (!Update("http://www.partner.example/Home/WindowsClient/version", "client_tordenex", "1.0.3.0"))
+                if (!Update("https://www.partner.example/Home/WindowsClient/version", "client_tordenex", "1.0.3.0"))
                 {
                     Common.LogWrite("exit start", true);
                     return;
@@ -86,14 +87,15 @@ namespace start
                 {
                     System.Diagnostics.Process.Start("client_tordenex.exe");
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Common.LogWrite("client_tordenex start failed: " + ex.Message, true);
                 }
                 return;
             }
             else if (System.IO.File.Exists("client_agent.exe"))
             {
-                if (!Update("http://updates.vendor.example/Home/WindowsClient/agentVersion", "client_agent", "1.0.2.3"))
+                if (!Update("https://updates.vendor.example/Home/WindowsClient/agentVersion", "client_agent", "1.0.2.3"))
                 {
                     Common.LogWrite("exit start", true);
                     return;
@@ -102,8 +104,9 @@ namespace start
                 {
                     System.Diagnostics.Process.Start("client_agent.exe");
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Common.LogWrite("client_agent start failed: " + ex.Message, true);
                 }
                 return;
             }
@@ -188,9 +191,9 @@ namespace start
             try
             {
                 if (!System.IO.Directory.Exists("Update")) System.IO.Directory.CreateDirectory("Update");
-                System.IO.Stream responseStream = ((HttpWebResponse)(WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString())).GetResponse()).GetResponseStream();
+                using System.IO.Stream responseStream = ((HttpWebResponse)(WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString())).GetResponse()).GetResponseStream();
                 //创建本地文件读取流，写入文件的路径以及文件名
-                System.IO.Stream stream = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
+                using System.IO.Stream stream = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
                 byte[] bArr = new byte[1024];
                 int size = responseStream.Read(bArr, 0, (int)bArr.Length);
                 while (size > 0)
@@ -201,8 +204,9 @@ namespace start
                 stream.Close();
                 responseStream.Close();      
             }
-            catch
+            catch (Exception ex)
             {
+                Common.LogWrite("download failed: " + ex.Message, true);
             }
 
             Common.LogWrite("complete download", true);
