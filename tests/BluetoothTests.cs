@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using client_qrmaster;
 using Newtonsoft.Json.Linq;
 using uclbrt;
 using Xunit;
@@ -124,6 +125,29 @@ namespace tests
                 JObject report = Issue("11 22");
                 Assert.Equal("1122", (string)report["cardData"]);
                 Assert.False((bool)report["error"]);
+            }
+        }
+
+        [Fact]
+        public void BridgeLinkedToAnotherReaderIsNotReused()
+        {
+            Workdir.Enter();
+            using (new Sender("bridge"))
+            {
+                Assert.True(BluetoothComHelp.Instance.Connect(Mac));
+                Assert.False(BluetoothComHelp.Instance.Connect("0000000000AA"));
+            }
+        }
+
+        // A status frame is no card data: the read fails with 22 (package start error).
+        [Fact]
+        public void ReadAnsweredByAStatusFrameFails()
+        {
+            using (new Sender("wired"))
+            {
+                JObject report = Command("read_btcard", "\"webId\":\"w1\",\"deviceCommand\":\"05\",\"verifyReadCmd\":\"05\",\"apiFlag\":\"a1\"");
+                Assert.True((bool)report["error"]);
+                Assert.Equal(22022, (int)report["errorNo"]);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using client_qrmaster;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -67,6 +68,15 @@ namespace tests
             Assert.Equal(10001, (int)report["errorNo"]);
             Assert.Equal("a1", (string)report["apiFlag"]);
             Assert.Empty(Dispatch.Infos);
+        }
+
+        [Fact]
+        public void FailedWriteIsReportedOnce()
+        {
+            File.WriteAllText("IEV957M1.card", "|OLD|");
+            Assert.False(MessageProcess.Instance.issue_rfcard_t57m1(card => 1, JObject.Parse("{\"cardData\":\"|NEW|\"}")));
+            Assert.Equal(10002, (int)Dispatch.Report()["errorNo"]);
+            Assert.Equal(new[] { "issue_write_error" }, Dispatch.Infos);
         }
 
         [Fact]

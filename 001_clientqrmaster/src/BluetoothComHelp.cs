@@ -86,15 +86,17 @@ namespace client_qrmaster
         public bool Connect(string mac)
         {
             _mac = mac;
-            // An existing link is reused only if it still answers the probe for its type.
-            if (CheckConnected() && _mac == _connectedMac)
+            // An existing link is reused only if it is to this MAC and still answers the probe for
+            // its type.
+            if (_mac == _connectedMac && CheckConnected())
             {
                 uclbrt.Common.Debug("Connection reuse");
                 return true;
             }
 
-            // false skips AT+DISCON, so the old link is only dropped on this side.
-            CloseCom(false);
+            // A link to another reader is also dropped on the bridge with AT+DISCON. For this MAC
+            // the probe has just failed, so AT+DISCON is skipped and it is dropped on this side.
+            CloseCom(_mac != _connectedMac);
             _connectedStatus = false;
 
             uclbrt.Common.Debug("LastSerialName: " + conf.LastSerialName);
@@ -602,10 +604,14 @@ namespace client_qrmaster
                 _conbineMsg = _conbineMsg + data + "\r\n";
                 int result = this.checkDataPackage(_conbineMsg);
                 // A reply that does not start with FA AF is read as a command package instead,
-                // such as a status reply.
+                // such as a status reply. A handshake status carries no card data, so it stays 22.
                 if (result == 22)
                 {
                     result = this.checkCmdPackage(_conbineMsg);
+                    if (result == 0)
+                    {
+                        result = 22;
+                    }
                 }
                 if (result == 21 || result == 23)
                 {
@@ -623,6 +629,10 @@ namespace client_qrmaster
                 if (result == 22)
                 {
                     result = this.checkCmdPackage(_conbineMsg);
+                    if (result == 0)
+                    {
+                        result = 22;
+                    }
                 }
                 if (result == 21 || result == 23)
                 {
@@ -1031,7 +1041,7 @@ namespace client_qrmaster
                     if (Thread.CurrentThread.ManagedThreadId != _receiveThread.ManagedThreadId)
                     {
 
-                        while (_receiveThread.ThreadState != ThreadState.Stopped)
+                        while ((_receiveThread.ThreadState & ThreadState.Stopped) == 0)
                         {
                             Thread.Sleep(100);
                         }

@@ -51,26 +51,28 @@ namespace client_qrmaster
 
       if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
       {
-        g.FillRectangle((Brush)(new SolidBrush(Color.FromArgb(219, 237, 243))), e.Bounds);
+        using (Brush back = new SolidBrush(Color.FromArgb(219, 237, 243))) g.FillRectangle(back, e.Bounds);
       }
       else
       {
-        g.FillRectangle((Brush)(new SolidBrush(Color.White)), e.Bounds);
+        g.FillRectangle(Brushes.White, e.Bounds);
       }
-      var stringFormat_item = new StringFormat();
+      using var stringFormat_item = new StringFormat();
 
       stringFormat_item.LineAlignment = StringAlignment.Center;
 
-      var stringFormat_area = new StringFormat();
+      using var stringFormat_area = new StringFormat();
 
       stringFormat_area.LineAlignment = StringAlignment.Center;
       // Far alignment puts the area text at the right edge of the row bounds.
       stringFormat_area.Alignment = StringAlignment.Far;
-      g.DrawString(this.Items[e.Index].ToString(), new Font("微软雅黑", 9F)
-          , new SolidBrush(Color.FromArgb(102, 102, 102))
+      using var font = new Font("微软雅黑", 9F);
+      using var brush = new SolidBrush(Color.FromArgb(102, 102, 102));
+      g.DrawString(this.Items[e.Index].ToString(), font
+          , brush
           , e.Bounds, stringFormat_item);
-      g.DrawString(this._area_items[e.Index], new Font("微软雅黑", 9F)
-        , new SolidBrush(Color.FromArgb(102, 102, 102))
+      g.DrawString(this._area_items[e.Index], font
+        , brush
         , e.Bounds, stringFormat_area);
     }
   }

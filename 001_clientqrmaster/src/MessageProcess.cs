@@ -292,6 +292,7 @@ namespace client_qrmaster
             // hundredths of an inch, so dividing by 3 converts. For example, 600 becomes 200 (2
             // inches). Width 200 is 2 inches, which matches the 600-unit layout width.
             int ret_height = t(g, args, true) / 3;
+            g.Dispose();
             // The page is never shorter than 225 (2.25 inches). A room card with a 60-unit tips
             // block measures 72+270+4*48+60 = 594, which is 198 after dividing, so it prints at
             // 225.
@@ -423,6 +424,12 @@ namespace client_qrmaster
             // The tips block is the only part measured. It wraps within the 600-unit width, and
             // its height is rounded with Convert.ToInt32 before being added.
             height += Convert.ToInt32(font_lenth.Height);
+            qrcode.Dispose();
+            font_title.Dispose();
+            font_text_normal.Dispose();
+            font_text_italic.Dispose();
+            format_center.Dispose();
+            format_rtrim.Dispose();
 
             // 返回
             return height;
@@ -538,6 +545,11 @@ namespace client_qrmaster
                 g.DrawString(remark, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
             }
             height += 48;
+            qrcode.Dispose();
+            font_title.Dispose();
+            font_text_normal.Dispose();
+            format_center.Dispose();
+            format_rtrim.Dispose();
 
             // 返回
             return height;
@@ -598,7 +610,10 @@ namespace client_qrmaster
             if (err == 0)
             {
                 // 发卡
-                i(args["cardData"].ToString());
+                if (i(args["cardData"].ToString()) != 0)
+                {
+                    err = 10002;
+                }
                 // The write is confirmed by reading the card back. If the first read-back is
                 // empty, one retry follows after 500 ms.
                 read_card_second = _t57m1.ReadCard57M1;
@@ -607,8 +622,9 @@ namespace client_qrmaster
                     Thread.Sleep(500);
                     read_card_second = _t57m1.ReadCard57M1;
                 }
-                // A read-back that is empty or contains "|T15|" counts as a failed write.
-                if (string.IsNullOrEmpty(read_card_second) || read_card_second.IndexOf("|T15|") != -1)
+                // A failed write, or a read-back that is empty or contains "|T15|", counts as a
+                // failed write.
+                if (err != 0 || string.IsNullOrEmpty(read_card_second) || read_card_second.IndexOf("|T15|") != -1)
                 {
                     err = 10002;
                     if (!apiFlag)
@@ -738,7 +754,7 @@ namespace client_qrmaster
                     Thread.Sleep(500);
                     read_card_second = qrm1ReadCard();
                 }
-                if (string.IsNullOrEmpty(read_card_second) || read_card_second.IndexOf("|T15|") != -1)
+                if (err == 0 && (string.IsNullOrEmpty(read_card_second) || read_card_second.IndexOf("|T15|") != -1))
                 {
                     err = 10002;
                     if (!apiFlag)
@@ -1841,8 +1857,10 @@ namespace client_qrmaster
             // 210×210 bitmap. Callers then scale it into a 252×252 Document-unit box.
             DrawingSize sz = renderer.SizeCalculator.GetSize(qrcode.Matrix.Width);
             Bitmap bmpReturn = new Bitmap(sz.CodeWidth, sz.CodeWidth);
-            Graphics g = Graphics.FromImage(bmpReturn);
-            renderer.Draw(g, qrcode.Matrix, new Point(0, 0));
+            using (Graphics g = Graphics.FromImage(bmpReturn))
+            {
+                renderer.Draw(g, qrcode.Matrix, new Point(0, 0));
+            }
 
             return bmpReturn;
         }
