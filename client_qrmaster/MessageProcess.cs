@@ -387,7 +387,7 @@ namespace client_qrmaster
             string owner = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_room_owner"), args["owner"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(owner, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(owner, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -395,7 +395,7 @@ namespace client_qrmaster
             string room_name = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_room_room_name"), args["room_name"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(room_name, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(room_name, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -403,7 +403,7 @@ namespace client_qrmaster
             string start_time = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_room_start_time"), args["start_time"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(start_time, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(start_time, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -411,7 +411,7 @@ namespace client_qrmaster
             string end_time = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_room_end_time"), args["end_time"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(end_time, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(end_time, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -473,7 +473,7 @@ namespace client_qrmaster
             string owner = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_master_owner"), args["owner"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(owner, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(owner, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -514,7 +514,7 @@ namespace client_qrmaster
             card_type = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_master_card_type"), card_type);
             if (!is_prepare)
             {
-                g.DrawString(card_type, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(card_type, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
 
@@ -524,7 +524,7 @@ namespace client_qrmaster
                 string time_periods = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_master_time_periods"), args["time_periods"].ToString());
                 if (!is_prepare)
                 {
-                    g.DrawString(time_periods, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                    g.DrawString(time_periods, font_text_normal, Brushes.Black, 0, height, format_rtrim);
                 }
                 height += 48;
             }
@@ -533,7 +533,7 @@ namespace client_qrmaster
                 string end_date = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_master_end_date"), args["end_date"].ToString());
                 if (!is_prepare)
                 {
-                    g.DrawString(end_date, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                    g.DrawString(end_date, font_text_normal, Brushes.Black, 0, height, format_rtrim);
                 }
                 height += 48;
             }
@@ -542,7 +542,7 @@ namespace client_qrmaster
             string remark = string.Format("{0}: {1}", Lang.GetString("print_qrmaster_master_remark"), args["remark"].ToString());
             if (!is_prepare)
             {
-                g.DrawString(remark, font_text_normal, Brushes.Black, (float)0, height, format_rtrim);
+                g.DrawString(remark, font_text_normal, Brushes.Black, 0, height, format_rtrim);
             }
             height += 48;
             qrcode.Dispose();
@@ -562,8 +562,8 @@ namespace client_qrmaster
         {
             // A non-empty virtual card replaces the requested cardData. It also skips the
             // pre-write read, so oldCardData is reported empty.
-            if (MessageProcess.Instance.virtual_card_t57m1 != "") {
-                args["cardData"] = MessageProcess.Instance.virtual_card_t57m1;
+            if (virtual_card_t57m1 != "") {
+                args["cardData"] = virtual_card_t57m1;
             }
             // 参数
             string read_card_first = "";
@@ -591,7 +591,7 @@ namespace client_qrmaster
                     }
                 }
             }
-            if (err == 0 && MessageProcess.Instance.virtual_card_t57m1 == "") {
+            if (err == 0 && virtual_card_t57m1 == "") {
                 // 读卡
                 read_card_first = _t57m1.ReadCard57M1;
                 if (string.IsNullOrEmpty(read_card_first))
@@ -640,9 +640,9 @@ namespace client_qrmaster
             // The virtual card is consumed only by a successful issue. After a failure it stays in
             // place for the next attempt.
             if (err == 0) {
-                if (MessageProcess.Instance.virtual_card_t57m1.Length > 0)
+                if (virtual_card_t57m1.Length > 0)
                 {
-                    MessageProcess.Instance.virtual_card_t57m1 = "";
+                    virtual_card_t57m1 = "";
                 }
             }
 
@@ -1299,7 +1299,7 @@ namespace client_qrmaster
         {
             // While a virtual card is set, reading returns it with no hardware access. Reading
             // does not clear it.
-            if (MessageProcess.Instance.virtual_card_t57m1 != "")
+            if (virtual_card_t57m1 != "")
             {
                 // 回传数据
                 JObject data_res = new JObject();
@@ -1316,7 +1316,7 @@ namespace client_qrmaster
                 {
                     OnInfo("onReadSuccessCard", "");
                 }
-                data_res["cardData"] = MessageProcess.Instance.virtual_card_t57m1;
+                data_res["cardData"] = virtual_card_t57m1;
                 data_res["error"] = false;
                 data_res["errorNo"] = 0;
                 new Thread(report) { IsBackground = true }.Start(data_res);
@@ -1482,7 +1482,7 @@ namespace client_qrmaster
         // 读取卡片数据
         public bool read_rfcard_qrm1(JObject data)
         {
-            if (MessageProcess.Instance.virtual_card_qrm1 != "")
+            if (virtual_card_qrm1 != "")
             {
                 // 回传数据
                 JObject data_res = new JObject();
@@ -1499,7 +1499,7 @@ namespace client_qrmaster
                 {
                     OnInfo("onReadSuccessCard", "");
                 }
-                data_res["cardData"] = MessageProcess.Instance.virtual_card_qrm1;
+                data_res["cardData"] = virtual_card_qrm1;
                 data_res["error"] = false;
                 data_res["errorNo"] = 0;
                 new Thread(report) { IsBackground = true }.Start(data_res);
@@ -1924,7 +1924,7 @@ namespace client_qrmaster
             catch (Exception ex)
             {
                 MessageBox.Show("v9 com err");
-                uclbrt.Common.LogWrite(ex.ToString(), true);
+                Common.LogWrite(ex.ToString(), true);
             }
             // 初始化设备
             rf_InitializeUSB(1);
