@@ -283,7 +283,6 @@ namespace client_qrmaster
             // The layout handler is called twice with the same args. First it runs with is_prepare
             // true on a measurement Graphics to get the page height, then with false inside
             // PrintPage to draw. Both passes must add the same heights.
-            bool ret = false;
             PrintDocument print = new PrintDocument();
             print.DocumentName = print_name;
             Graphics g = print.PrinterSettings.CreateMeasurementGraphics();
@@ -326,8 +325,7 @@ namespace client_qrmaster
                         return false;
                     }
                     print.Print();
-                    ret = true;
-                    return ret;
+                    return true;
                 }
             }
 
@@ -341,7 +339,7 @@ namespace client_qrmaster
                 return OnShowPrintPreview.EndInvoke(ia);
             }
 
-            return ret;
+            return false;
         }
 
         // 打印qrmaster房卡
@@ -1306,10 +1304,8 @@ namespace client_qrmaster
                 data_res["type"] = "report_read_card";
                 data_res["webId"] = data["webId"].ToString();
                 data_res["isCancel"] = data["isCancel"];
-                bool apiFlag = false;
                 if (data.Property("apiFlag") != null)
                 {
-                    apiFlag = true;
                     data_res["apiFlag"] = data["apiFlag"].ToString();
                 }
                 if (OnInfo != null)
@@ -1489,10 +1485,8 @@ namespace client_qrmaster
                 data_res["type"] = "report_read_card";
                 data_res["webId"] = data["webId"].ToString();
                 data_res["isCancel"] = data["isCancel"];
-                bool apiFlag = false;
                 if (data.Property("apiFlag") != null)
                 {
-                    apiFlag = true;
                     data_res["apiFlag"] = data["apiFlag"].ToString();
                 }
                 if (OnInfo != null)
@@ -1675,8 +1669,7 @@ namespace client_qrmaster
                 reportResult(data, "report_v9card_encrypt", 1, "v9enc_brand_not_support");
                 return false;
             }
-            int err = IssuerV9Lib.InitializeUSB(1);
-            if (err != 0)
+            if (IssuerV9Lib.InitializeUSB(1) != 0)
             {
                 reportResult(data, "report_v9card_encrypt", 2, "v9enc_issuer_connect_failed");
                 return false;
@@ -1725,8 +1718,7 @@ namespace client_qrmaster
                 reportResult(data, "report_v9card_decrypt", 1, "v9enc_brand_not_support");
                 return false;
             }
-            int err = IssuerV9Lib.InitializeUSB(1);
-            if (err != 0)
+            if (IssuerV9Lib.InitializeUSB(1) != 0)
             {
                 reportResult(data, "report_v9card_decrypt", 2, "v9enc_issuer_connect_failed");
                 return false;
@@ -1771,8 +1763,7 @@ namespace client_qrmaster
             data["type"] = cmd;
             data["error"] = (code != 0);
             data["errorNo"] = code;
-            Thread report_thread = new Thread(report) { IsBackground = true };
-            report_thread.Start(data);
+            new Thread(report) { IsBackground = true }.Start(data);
             // The tip is shown only to non-API callers. API callers rely on the report alone.
             if (tip != null && !apiFlag)
             {
