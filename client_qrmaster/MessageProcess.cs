@@ -256,12 +256,12 @@ namespace client_qrmaster
             bool printed = false;
             try
             {
-                PrintTypesetting_Handler t = print_qrmaster_room;
+                PrintTypesetting_Handler typesetting = print_qrmaster_room;
                 if (print_name == "print_qrmaster_master")
                 {
-                    t = print_qrmaster_master;
+                    typesetting = print_qrmaster_master;
                 }
-                printed = print_x58(t, JObject.Parse(args), print_name);
+                printed = print_x58(typesetting, JObject.Parse(args), print_name);
             }
             catch (Exception ex)
             {
@@ -278,7 +278,7 @@ namespace client_qrmaster
         #region 打印
 
         // X58打印
-        public bool print_x58(PrintTypesetting_Handler t, JObject args, string print_name)
+        public bool print_x58(PrintTypesetting_Handler typesetting, JObject args, string print_name)
         {
             // The layout handler is called twice with the same args. First it runs with is_prepare
             // true on a measurement Graphics to get the page height, then with false inside
@@ -290,7 +290,7 @@ namespace client_qrmaster
             // The measuring pass returns height in Document units (1/300 inch). PaperSize takes
             // hundredths of an inch, so dividing by 3 converts. For example, 600 becomes 200 (2
             // inches). Width 200 is 2 inches, which matches the 600-unit layout width.
-            int ret_height = t(g, args, true) / 3;
+            int ret_height = typesetting(g, args, true) / 3;
             g.Dispose();
             // The page is never shorter than 225 (2.25 inches). A room card with a 60-unit tips
             // block measures 72+270+4*48+60 = 594, which is 198 after dividing, so it prints at
@@ -305,7 +305,7 @@ namespace client_qrmaster
             {
                 setWebLang(args);
                 e.Graphics.PageUnit = GraphicsUnit.Document;
-                t(e.Graphics, args, false);
+                typesetting(e.Graphics, args, false);
             };
             if (args.Property("copies") != null)
             {
@@ -414,14 +414,14 @@ namespace client_qrmaster
             height += 48;
 
             // 提示信息
-            SizeF font_lenth = g.MeasureString(args["tips"].ToString(), font_text_italic, new SizeF(width, width), format_center);
+            SizeF tips_size = g.MeasureString(args["tips"].ToString(), font_text_italic, new SizeF(width, width), format_center);
             if (!is_prepare)
             {
-                g.DrawString(args["tips"].ToString(), font_text_italic, Brushes.Black, new RectangleF(0, height, width, font_lenth.Height), format_center);
+                g.DrawString(args["tips"].ToString(), font_text_italic, Brushes.Black, new RectangleF(0, height, width, tips_size.Height), format_center);
             }
             // The tips block is the only part measured. It wraps within the 600-unit width, and
             // its height is rounded with Convert.ToInt32 before being added.
-            height += Convert.ToInt32(font_lenth.Height);
+            height += Convert.ToInt32(tips_size.Height);
             qrcode.Dispose();
             font_title.Dispose();
             font_text_normal.Dispose();
@@ -556,7 +556,7 @@ namespace client_qrmaster
 
         #region 57m1 & qrm1
         // 发卡57m1
-        public bool issue_rfcard_t57m1(IssueRFCard_Handler i, JObject args)
+        public bool issue_rfcard_t57m1(IssueRFCard_Handler write_card, JObject args)
         {
             // A non-empty virtual card replaces the requested cardData. It also skips the
             // pre-write read, so oldCardData is reported empty.
@@ -608,7 +608,7 @@ namespace client_qrmaster
             if (err == 0)
             {
                 // 发卡
-                if (i(args["cardData"].ToString()) != 0)
+                if (write_card(args["cardData"].ToString()) != 0)
                 {
                     err = 10002;
                 }
@@ -689,7 +689,7 @@ namespace client_qrmaster
         }
 
         // 发卡qrm1
-        public bool issue_rfcard_qrm1(IssueRFCard_Handler i, JObject args)
+        public bool issue_rfcard_qrm1(IssueRFCard_Handler write_card, JObject args)
         {
             // 参数
             string read_card_first = "";
@@ -735,7 +735,7 @@ namespace client_qrmaster
             if (err == 0)
             {
                 // 发卡
-                if (i(args["cardData"].ToString()) != 0)
+                if (write_card(args["cardData"].ToString()) != 0)
                 {
                     err = 10002;
                     if (!apiFlag)
