@@ -818,7 +818,7 @@ namespace client_qrmaster
                 return 22;
             }
 
-            int lenData = (int)bytes[2];
+            int lenData = bytes[2];
             if (count < lenData + 6)
             {
                 uclbrt.Common.Debug("Data length error");
@@ -858,7 +858,7 @@ namespace client_qrmaster
 
             // The length byte counts units of ten bytes. Example: 3 means 30 data bytes and at
             // least 36 bytes in all.
-            int lenData = ((int)bytes[2]) * 10;
+            int lenData = bytes[2] * 10;
             if (count < lenData + 6)
             {
                 uclbrt.Common.Debug("Data length error");
@@ -914,7 +914,7 @@ namespace client_qrmaster
                 {
                     // Byte 8 holds a length n. The n-1 bytes from offset 10 become the verify
                     // string. Example: n = 5 copies bytes 10 to 13.
-                    int n = (int)bytes[8];
+                    int n = bytes[8];
                     if ((n > 1) && (bytes.Count() >= l + n))
                     {
                         byte[] bytesin = new byte[n - 1];
