@@ -41,7 +41,7 @@ namespace client_qrmaster
 
         private int _timeOut;
 
-        private string _conbineMsg;
+        private string _combinedMsg;
 
         private uclbrt.Config conf;
 
@@ -456,7 +456,7 @@ namespace client_qrmaster
 
         /// <summary>
         /// Handles one line for the command in _command. Packet replies may contain CR LF bytes and
-        /// so arrive split over several lines. They are rejoined in _conbineMsg with the CR LF put
+        /// so arrive split over several lines. They are rejoined in _combinedMsg with the CR LF put
         /// back.
         /// </summary>
         private void Message(string data)
@@ -587,8 +587,8 @@ namespace client_qrmaster
 
             if (_command == "SEND_CARD_STRING")
             {
-                _conbineMsg = _conbineMsg + data + "\r\n";
-                int result = this.checkCmdPackage(_conbineMsg);
+                _combinedMsg = _combinedMsg + data + "\r\n";
+                int result = this.checkCmdPackage(_combinedMsg);
                 // 21 and 23 mean the packet is still incomplete, so keep waiting for more lines.
                 if (result == 21 || result == 23)
                 {
@@ -601,13 +601,13 @@ namespace client_qrmaster
 
             if (_command == "READ_CARD_STRING")
             {
-                _conbineMsg = _conbineMsg + data + "\r\n";
-                int result = this.checkDataPackage(_conbineMsg);
+                _combinedMsg = _combinedMsg + data + "\r\n";
+                int result = this.checkDataPackage(_combinedMsg);
                 // A reply that does not start with FA AF is read as a command package instead,
                 // such as a status reply. A handshake status carries no card data, so it stays 22.
                 if (result == 22)
                 {
-                    result = this.checkCmdPackage(_conbineMsg);
+                    result = this.checkCmdPackage(_combinedMsg);
                     if (result == 0)
                     {
                         result = 22;
@@ -624,11 +624,11 @@ namespace client_qrmaster
 
             if (_command == "READ_CARD_RECORD")
             {
-                _conbineMsg = _conbineMsg + data + "\r\n";
-                int result = this.checkRecordDataPackage(_conbineMsg);
+                _combinedMsg = _combinedMsg + data + "\r\n";
+                int result = this.checkRecordDataPackage(_combinedMsg);
                 if (result == 22)
                 {
-                    result = this.checkCmdPackage(_conbineMsg);
+                    result = this.checkCmdPackage(_combinedMsg);
                     if (result == 0)
                     {
                         result = 22;
@@ -895,7 +895,7 @@ namespace client_qrmaster
             _mre.Reset();
             _receiveData.Length = 0;
 
-            _conbineMsg = "";
+            _combinedMsg = "";
             verifyString = "";
 
             SendData(data, 1);
@@ -907,18 +907,18 @@ namespace client_qrmaster
 
             if (_resultStatus == 0)
             {
-                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_conbineMsg);
-                int l = 9;
+                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_combinedMsg);
+                int headerLength = 9;
 
-                if (bytes.Count() >= l)
+                if (bytes.Count() >= headerLength)
                 {
                     // Byte 8 holds a length n. The n-1 bytes from offset 10 become the verify
                     // string. Example: n = 5 copies bytes 10 to 13.
                     int n = bytes[8];
-                    if ((n > 1) && (bytes.Count() >= l + n))
+                    if ((n > 1) && (bytes.Count() >= headerLength + n))
                     {
                         byte[] bytesin = new byte[n - 1];
-                        Array.Copy(bytes, l + 1, bytesin, 0, n - 1);
+                        Array.Copy(bytes, headerLength + 1, bytesin, 0, n - 1);
                         foreach (byte bc in bytesin)
                         {
                             verifyString = verifyString + string.Format("{0:X2}", bc);
@@ -946,7 +946,7 @@ namespace client_qrmaster
             _mre.Reset();
             _receiveData.Length = 0;
 
-            _conbineMsg = "";
+            _combinedMsg = "";
             cardString = "";
 
             SendData(data, 1);
@@ -957,7 +957,7 @@ namespace client_qrmaster
 
             if (_resultStatus == 0)
             {
-                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_conbineMsg);
+                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_combinedMsg);
 
                 // Example: length byte 4 gives bytes 3 to 6 as eight hex digits.
                 int count = bytes[2];
@@ -984,7 +984,7 @@ namespace client_qrmaster
             _mre.Reset();
             _receiveData.Length = 0;
 
-            _conbineMsg = "";
+            _combinedMsg = "";
             cardString = "";
 
             SendData(data, 1);
@@ -995,7 +995,7 @@ namespace client_qrmaster
 
             if (_resultStatus == 0)
             {
-                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_conbineMsg);
+                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_combinedMsg);
 
                 // Length is in units of ten bytes, matching checkRecordDataPackage.
                 int count = bytes[2] * 10;
