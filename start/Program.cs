@@ -191,15 +191,15 @@ namespace start
             try
             {
                 if (!System.IO.Directory.Exists("Update")) System.IO.Directory.CreateDirectory("Update");
-                using System.IO.Stream responseStream = ((HttpWebResponse)(WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString())).GetResponse()).GetResponseStream();
+                using System.IO.Stream responseStream = WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString()).GetResponse().GetResponseStream();
                 //创建本地文件读取流，写入文件的路径以及文件名
                 using System.IO.Stream stream = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
                 byte[] bArr = new byte[1024];
-                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                int size = responseStream.Read(bArr, 0, bArr.Length);
                 while (size > 0)
                 {
                     stream.Write(bArr, 0, size);
-                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                    size = responseStream.Read(bArr, 0, bArr.Length);
                 }
                 stream.Close();
                 responseStream.Close();      
