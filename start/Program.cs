@@ -121,25 +121,25 @@ namespace start
             if (String.IsNullOrEmpty(source)) return true;
             try
             {
-                var qj = Common.GetJson(source);
-                if (qj==null)return true;
+                var versionInfo = Common.GetJson(source);
+                if (versionInfo==null)return true;
 
 
-                Common.LogWrite("version:" + currentVersion + ":" + qj["new"]["version"].ToString(), true);
-                if (new Version(currentVersion) >= new Version(qj["new"]["version"].ToString())) return true;
+                Common.LogWrite("version:" + currentVersion + ":" + versionInfo["new"]["version"].ToString(), true);
+                if (new Version(currentVersion) >= new Version(versionInfo["new"]["version"].ToString())) return true;
 
                 //立即杀死进程
-                var obs = System.Diagnostics.Process.GetProcessesByName(processName);
-                foreach (var p in obs)
+                var processes = System.Diagnostics.Process.GetProcessesByName(processName);
+                foreach (var p in processes)
                 {
                     p.Kill();
                 }
 
 
-                string fileName = System.IO.Path.Combine("Update", qj["new"]["token"].ToString()+".exe");
+                string fileName = System.IO.Path.Combine("Update", versionInfo["new"]["token"].ToString()+".exe");
                 if (System.IO.File.Exists(fileName))
                 {
-                    if (qj["new"]["token"].ToString().ToLower() == GetFileMD5(fileName))
+                    if (versionInfo["new"]["token"].ToString().ToLower() == GetFileMD5(fileName))
                     {
                         try
                         {
@@ -154,8 +154,8 @@ namespace start
                 }
            
                 DownloadInfo di = new DownloadInfo();
-                di.token = qj["new"]["token"].ToString();
-                di.url = qj["new"]["url"].ToString();
+                di.token = versionInfo["new"]["token"].ToString();
+                di.url = versionInfo["new"]["url"].ToString();
                 System.Threading.Thread t = new System.Threading.Thread(Download);
                 t.IsBackground = true;
 
@@ -165,7 +165,7 @@ namespace start
 
                 if (System.IO.File.Exists(fileName))
                 {
-                    if (qj["new"]["token"].ToString().ToLower() == GetFileMD5(fileName))
+                    if (versionInfo["new"]["token"].ToString().ToLower() == GetFileMD5(fileName))
                     {
                         try
                         {
