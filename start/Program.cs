@@ -201,8 +201,6 @@ namespace start
                     stream.Write(bArr, 0, size);
                     size = responseStream.Read(bArr, 0, bArr.Length);
                 }
-                stream.Close();
-                responseStream.Close();      
             }
             catch (Exception ex)
             {
